@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Collections.Generic;
 
-using CrlInterop.CloudStorage;
+using PeldavelInterop.CloudStorage;
 namespace SearchCloudStorage
 {
     public class CloudContentUtils
@@ -11,12 +11,12 @@ namespace SearchCloudStorage
         /// <summary>
         /// Uses the local file's own name as the name in the cloud.
         /// </summary>
-        public static bool UploadFile(string localFilePath, CrlInterop.CloudStorage.Folder cloudFolder, Func<long, long, bool> progressCallback = null)
+        public static bool UploadFile(string localFilePath, PeldavelInterop.CloudStorage.Folder cloudFolder, Func<long, long, bool> progressCallback = null)
         {   
             return UploadFile(Path.GetFileName(localFilePath), localFilePath, cloudFolder, progressCallback);
         }
 
-        public static bool UploadFile(string fileName, string localFilePath, CrlInterop.CloudStorage.Folder cloudFolder, Func<long, long, bool> progressCallback = null)
+        public static bool UploadFile(string fileName, string localFilePath, PeldavelInterop.CloudStorage.Folder cloudFolder, Func<long, long, bool> progressCallback = null)
         {
             using (FileStream source = System.IO.File.OpenRead(localFilePath))
             {
@@ -26,7 +26,7 @@ namespace SearchCloudStorage
             }
         }
 
-        public static bool DownloadFile(string localFilePath, CrlInterop.CloudStorage.File cloudFile, bool useBackup /*Save as*/, Func<long, long, bool> progressCallback = null)
+        public static bool DownloadFile(string localFilePath, PeldavelInterop.CloudStorage.File cloudFile, bool useBackup /*Save as*/, Func<long, long, bool> progressCallback = null)
         {
             bool success = true;
             // In backup mode the data goes to a side file first, so a cancelled or partial

@@ -1,6 +1,6 @@
 using System;
 using Providers;
-using CrlInterop.CloudStorage;
+using PeldavelInterop.CloudStorage;
 
 namespace SearchCloudStorage
 {
@@ -11,10 +11,10 @@ namespace SearchCloudStorage
     class CloudFile : WebItem
     {
         private CloudProvider m_ProviderInstance = null;
-        private CrlInterop.CloudStorage.File m_File = null;
+        private PeldavelInterop.CloudStorage.File m_File = null;
         //============================================================
 
-        public CloudFile(CloudProvider provider, CrlInterop.CloudStorage.File file) :
+        public CloudFile(CloudProvider provider, PeldavelInterop.CloudStorage.File file) :
             base(provider, file.ID, file.Name, AssetType.Photo, file.Description,
             file.Link.ToString(),
             (file.Preview != null ? file.Preview.ToString() : null),
@@ -91,7 +91,7 @@ namespace SearchCloudStorage
 
             // construct a string of all parent names
             string path = Title;
-            for (CrlInterop.CloudStorage.Folder parent = m_File.Parent;
+            for (PeldavelInterop.CloudStorage.Folder parent = m_File.Parent;
                  parent != null;
                  parent = parent.Parent)
             {
@@ -131,7 +131,7 @@ namespace SearchCloudStorage
         #endregion
 
         #region internal helper functions
-        internal CrlInterop.CloudStorage.File File
+        internal PeldavelInterop.CloudStorage.File File
         {
             get { return m_File; }
         }

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using Providers;
-using CrlInterop.CloudStorage;
+using PeldavelInterop.CloudStorage;
 using System.Collections.Generic;
 
 namespace SearchCloudStorage
@@ -14,7 +14,7 @@ namespace SearchCloudStorage
     class CloudFolder : WebItemFolder, ISearchFolderManipulator, ITransferTarget
     {
         private CloudProvider m_ProviderInstance = null;
-        private CrlInterop.CloudStorage.Folder m_Folder = null; // filled in in EnumerateChildFolders.
+        private PeldavelInterop.CloudStorage.Folder m_Folder = null; // filled in in EnumerateChildFolders.
         private string m_FullDisplayPath = null; // "My Downloads"
         /// <summary>
         /// This is a nesting count, so every freeze must be paired with an unfreeze before change
@@ -30,7 +30,7 @@ namespace SearchCloudStorage
 
         //============================================================
 
-        public CloudFolder(CloudProvider provider, CrlInterop.CloudStorage.Folder folder) :
+        public CloudFolder(CloudProvider provider, PeldavelInterop.CloudStorage.Folder folder) :
             base(provider, folder.ID, folder.Name, null, 
                   folder.Link.AbsoluteUri, null, null)
         {
@@ -215,7 +215,7 @@ namespace SearchCloudStorage
 
         public virtual bool ContainsItem(string name)
         {
-            List<CrlInterop.CloudStorage.Object> items = m_Folder.GetObjectsByName(name);
+            List<PeldavelInterop.CloudStorage.Object> items = m_Folder.GetObjectsByName(name);
             return (items != null && items.Count > 0);
         }
 
@@ -246,12 +246,12 @@ namespace SearchCloudStorage
             ISearchResultItem subFolderItem = FindSubfolderItemByName(name);
             if (subFolderItem == null)
             {
-                List<CrlInterop.CloudStorage.Object> items = m_Folder.GetObjectsByName(name);
+                List<PeldavelInterop.CloudStorage.Object> items = m_Folder.GetObjectsByName(name);
                 // Only the first match is used, and only when it is a file; folders are found
                 // through the subfolder list above.
-                if (items.Count > 0 && items[0].Type == CrlInterop.CloudStorage.Object.ObjectType.File)
+                if (items.Count > 0 && items[0].Type == PeldavelInterop.CloudStorage.Object.ObjectType.File)
                 {
-                    subFolderItem = new CloudFile(m_ProviderInstance, items[0] as CrlInterop.CloudStorage.File);
+                    subFolderItem = new CloudFile(m_ProviderInstance, items[0] as PeldavelInterop.CloudStorage.File);
                 }
             }
             return subFolderItem;
@@ -280,10 +280,10 @@ namespace SearchCloudStorage
             // when one of them is a folder.
             foreach (var item in items)
             {
-                var fso = item as CrlInterop.CloudStorage.FileSystemObject;
+                var fso = item as PeldavelInterop.CloudStorage.FileSystemObject;
                 if (fso != null)
                 {
-                    if (fso.Type == CrlInterop.CloudStorage.Object.ObjectType.Folder)
+                    if (fso.Type == PeldavelInterop.CloudStorage.Object.ObjectType.Folder)
                         propName = "Subfolders";
                     fso.Delete();
                 }
@@ -445,7 +445,7 @@ namespace SearchCloudStorage
         #endregion
 
         #region internal helper functions
-        public List<CrlInterop.CloudStorage.Object> Contents
+        public List<PeldavelInterop.CloudStorage.Object> Contents
         {
             get
             {
