@@ -92,8 +92,8 @@ public class JobTests : HostTest
         SignedIn();
 
         BaseWebProvider again = CreateProvider();
-        Assert.True(SpinWait.SpinUntil(() => again.SignInController.IsSignedIn, 5000));
-        Assert.NotNull(again.RootFolder.Manipulator);
+        Assert.True(SpinWait.SpinUntil(() => again.RootFolder.Manipulator != null, 5000));
+        Assert.True(again.SignInController.IsSignedIn);
 
         AppBoxInfo.GetInstance().CanUseInternet = false;
         BaseWebProvider offline = CreateProvider();
