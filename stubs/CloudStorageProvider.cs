@@ -74,7 +74,6 @@ namespace PeldavelInterop.CloudStorage
         private string m_RootPath;
         private string m_RefreshToken = null;
         private List<string> m_IssuedCodes = new List<string>();
-        private CultureInfo m_UICulture;
 
         internal Provider(string name, IAuthHandler authHandler)
         {
@@ -103,9 +102,11 @@ namespace PeldavelInterop.CloudStorage
             get { return Directory.Exists(m_RootPath) ? "" : "The storage folder " + m_RootPath + " cannot be reached."; }
         }
 
+        /// <summary>
+        /// The stand-in has no localized messages of the service to choose from.
+        /// </summary>
         public void SetUICulture(CultureInfo culture)
         {
-            m_UICulture = culture;
         }
 
         #region sign-in
@@ -228,7 +229,7 @@ namespace PeldavelInterop.CloudStorage
         {
             get
             {
-                LocalPath("/");
+                LocalPath("/"); // throws while signed out, as every call to the service
                 UserAccountInfo info = new UserAccountInfo();
                 info.userName = Environment.UserName;
                 return info;
