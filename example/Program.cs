@@ -135,8 +135,15 @@ namespace Example
                     break;
                 case "copy":
                 case "move":
-                    ITransferTarget transferTarget = Folder(args[2]).Manipulator.GetTransferTarget();
-                    Console.WriteLine("transferred: " + transferTarget.TransferItemTo(new TransferContext(), Item(args[1]), args[0] == "move"));
+                    ISearchResultItem transferItem = Item(args[1]);
+                    ISearchFolderManipulator targetFolder = Folder(args[2]).Manipulator;
+                    if (args[0] == "move" && targetFolder.ContainsItem(transferItem))
+                    {
+                        Console.WriteLine("already there: " + args[1]);
+                        break;
+                    }
+                    ITransferTarget transferTarget = targetFolder.GetTransferTarget();
+                    Console.WriteLine("transferred: " + transferTarget.TransferItemTo(new TransferContext(), transferItem, args[0] == "move"));
                     break;
                 case "sync":
                     sync.SyncFolderAsync(args[1], args[2])?.Wait();

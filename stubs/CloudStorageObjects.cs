@@ -139,7 +139,7 @@ namespace PeldavelInterop.CloudStorage
 
         public int ObjectCount
         {
-            get { return Directory.GetFileSystemEntries(LocalPath).Length; }
+            get { return Directory.Exists(LocalPath) ? Directory.GetFileSystemEntries(LocalPath).Length : 0; }
         }
 
         public List<Folder> Folders
