@@ -38,6 +38,9 @@ namespace SearchCloudStorage
                 {
                     using (Stream source = cloudFile.Download())
                     {
+                        // No stream is a failed download, so an empty side file never replaces the
+                        // target.
+                        success = (source != null);
                         if (source != null)
                         {
                             byte[] buffer = new byte[4096];

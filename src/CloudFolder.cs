@@ -286,6 +286,7 @@ namespace SearchCloudStorage
                     if (fso.Type == PeldavelInterop.CloudStorage.Object.ObjectType.Folder)
                         propName = "Subfolders";
                     fso.Delete();
+                    m_subFolders.RemoveAll(subfolder => ((CloudFolder)subfolder).m_Folder.ID == fso.ID);
                 }
             }
             NotifyCloudFolderChanged(propName);
@@ -417,7 +418,7 @@ namespace SearchCloudStorage
             if (string.IsNullOrEmpty(name))
                 return null; // user cancelled
             else
-                return CreateFolder(name, false).Manipulator.GetTransferTarget();
+                return CreateFolder(name, false)?.Manipulator.GetTransferTarget();
         }
         #endregion
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -43,12 +44,18 @@ namespace SearchCloudStorage
         // Do not remove them, we need them when sort of changes happen when the app is running in background
         // (we don't change the map, we only add to it)
         // The bool part of the tuple is whether to sync files / folders or not, (Sync folders only for now)
-        private Dictionary<string, Tuple<string, bool>> m_LocalToCloudPathMap = new Dictionary<string, Tuple<string, bool>>();
+        // Concurrent, as sync requests add to it while timer passes read it on worker threads.
+        private ConcurrentDictionary<string, Tuple<string, bool>> m_LocalToCloudPathMap = new ConcurrentDictionary<string, Tuple<string, bool>>();
         /// <summary>
         /// A single timer drives all monitored roots. OnTimer stops it while a pass runs, so passes
         /// never overlap.
         /// </summary>
         private Timer m_UpdateTimer = new Timer();
+        /// <summary>
+        /// 1 while OnTimer runs a pass, so a tick from a timer that MonitorChanges restarted
+        /// meanwhile is dropped.
+        /// </summary>
+        private int m_PassRunning = 0;
         private PeldavelInterop.CloudStorage.Provider m_CloudProvider = null;
         /// <summary>
         /// Milliseconds. Zero or less keeps MonitorTimer from starting the timer.
@@ -90,7 +97,7 @@ namespace SearchCloudStorage
             // We also need a map for the non-synced folders to gets the sync images correct
             if (!m_LocalToCloudPathMap.ContainsKey(localPath))
             {
-                m_LocalToCloudPathMap.Add(localPath, new Tuple<string, bool>(cloudPath, bMonitorChanges));
+                m_LocalToCloudPathMap.TryAdd(localPath, new Tuple<string, bool>(cloudPath, bMonitorChanges));
             }
             else
             {
@@ -158,7 +165,7 @@ namespace SearchCloudStorage
             // for the file resolve under cloudPath. An existing mapping is kept, not overwritten.
             if (!m_LocalToCloudPathMap.ContainsKey(localFolderPath))
             {
-                m_LocalToCloudPathMap.Add(localFolderPath, new Tuple<string, bool>(cloudPath, false));
+                m_LocalToCloudPathMap.TryAdd(localFolderPath, new Tuple<string, bool>(cloudPath, false));
             }
 
             return Task.Factory.StartNew(() =>
@@ -184,7 +191,7 @@ namespace SearchCloudStorage
 
             if (!m_LocalToCloudPathMap.ContainsKey(localPath))
             {
-                m_LocalToCloudPathMap.Add(localPath, new Tuple<string, bool>(cloudPath, false));
+                m_LocalToCloudPathMap.TryAdd(localPath, new Tuple<string, bool>(cloudPath, false));
             }
 
             return Task.Factory.StartNew(() =>
@@ -242,15 +249,14 @@ namespace SearchCloudStorage
         private FileSystemSyncStatus SyncStatusFactory(string localPath)
         {
             string cloudPart = localPath;
-            // Dictionary order decides which entry wins when several keys are prefixes of the same
-            // path. StartsWith is culture-sensitive and case-sensitive.
+            // The first entry found wins when several keys hold the same path. A key matches the
+            // path itself or a folder above it, case-sensitively, never a sibling that only starts
+            // with its name.
             foreach (var entry in m_LocalToCloudPathMap)
             {
-                if (localPath.StartsWith(entry.Key))
+                if (localPath == entry.Key || localPath.StartsWith(entry.Key + Path.DirectorySeparatorChar))
                 {
-                    // Replace swaps every occurrence of the key in the path, not just the leading
-                    // one.
-                    cloudPart = localPath.Replace(entry.Key, entry.Value.Item1);
+                    cloudPart = entry.Value.Item1 + localPath.Substring(entry.Key.Length);
                     break;
                 }
             }
@@ -443,9 +449,9 @@ namespace SearchCloudStorage
 
             NotifySyncStatus(localFolderPath, syncStatus.Status);
 
-            SyncAction action = GetSyncAction(localFolderPath, cloudObject);
             try
             {
+                SyncAction action = GetSyncAction(localFolderPath, cloudObject);
                 // DoNothing, SyncChildren, Download, Upload, DeleteLocal, DeleteRemote, ResolveCollision
 
                 // convert the actions to make them easier to write
@@ -587,9 +593,9 @@ namespace SearchCloudStorage
 
             NotifySyncStatus(localFilePath, syncStatus.Status);
 
-            SyncAction action = GetSyncAction(localFilePath, cloudObject);
             try
             {
+                SyncAction action = GetSyncAction(localFilePath, cloudObject);
                 switch (action)
                 {
                     case SyncAction.Upload:
@@ -736,6 +742,8 @@ namespace SearchCloudStorage
         /// </summary>
         private void OnTimer(object sender, EventArgs e)
         {
+            if (System.Threading.Interlocked.Exchange(ref m_PassRunning, 1) == 1)
+                return;
             MonitorTimer(false);
             try
             {
@@ -761,6 +769,7 @@ namespace SearchCloudStorage
             {
                 string[] errors = CloudContentUtils.GetErrorList(ex);
             }
+            m_PassRunning = 0;
             MonitorTimer(true);
         }
     }

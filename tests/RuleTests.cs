@@ -92,6 +92,31 @@ public class RuleTests : HostTest
         string other = Write(Path.Combine(m_Dir, "other"), "o.txt", "o");
         await sync.SyncFolderAsync(Path.GetDirectoryName(other), "A\\\\B");
         Assert.Empty(Directory.GetFiles(m_Root, "o.txt", SearchOption.AllDirectories));
+
+        // a root beside another whose name starts with its name keeps its own markers
+        await sync.SyncFolderAsync(Path.GetDirectoryName(Write(m_Local + "2", "two.txt", "2")), "Two");
+        Assert.True(File.Exists(Marker("Two/two.txt") + ".synced"));
+
+        // folders mapped on another thread while a sync looks its items up in the map
+        for (int i = 0; i < 20000; i++)
+            sync.MonitorChanges(Path.Combine(m_Dir, "mapped" + i), "Mapped" + i, false, 5000);
+        string many = Path.Combine(m_Dir, "many");
+        for (int i = 0; i < 20; i++)
+            Write(many, i + ".txt", "x");
+        Task pass = sync.SyncFolderAsync(many, "Many");
+        Thread mapping = new Thread(() =>
+        {
+            for (int i = 20000; !pass.IsCompleted; i++)
+            {
+                sync.MonitorChanges(Path.Combine(m_Dir, "mapped" + i), "Mapped" + i, false, 5000);
+                if (i % 10 == 0)
+                    Thread.Sleep(1);
+            }
+        });
+        mapping.Start();
+        await pass;
+        mapping.Join();
+        Assert.Equal(20, Directory.GetFiles(Path.Combine(m_Root, "Many")).Length);
     }
 
     #endregion
@@ -171,6 +196,7 @@ public class RuleTests : HostTest
         changes.Clear();
         Assert.True(folder.DeleteItem("Docs (2)", false));
         Assert.Equal(new[] { "changed", "Subfolders" }, changes);
+        Assert.DoesNotContain("Docs (2)", root.Subfolders.Select(sub => sub.Title));
 
         // nested freezes replay each change once, at the outermost unfreeze
         changes.Clear();
