@@ -103,8 +103,7 @@ namespace SearchCloudStorage
 
             // Cloud files carry no pixel size or capture date here, so dimensions stay empty and
             // the date taken stays null.
-            System.Windows.Size sz = System.Windows.Size.Empty;
-            props.Dimensions = sz;
+            props.Dimensions = System.Windows.Size.Empty;
             props.DateTaken = null;
         }
 

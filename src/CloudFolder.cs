@@ -227,14 +227,14 @@ namespace SearchCloudStorage
             CloudFile cloudFile = item as CloudFile;
             if (cloudFile != null)
             {
-                return (cloudFile.File).ParentID == m_Folder.ID;
+                return cloudFile.File.ParentID == m_Folder.ID;
             }
             else
             {
                 CloudFolder cloudFolder = item as CloudFolder;
                 if (cloudFolder != null)
                 {
-                    return (cloudFolder.m_Folder).ParentID == m_Folder.ID;
+                    return cloudFolder.m_Folder.ParentID == m_Folder.ID;
                 }
             }
 
@@ -500,14 +500,12 @@ namespace SearchCloudStorage
                     // as failed but does not stop the rest.
                     foreach (var file in m_Folder.Files)
                     {
-                        bool subSuccess = subTarget.TransferItemTo(context, new CloudFile(m_ProviderInstance, file), bMove);
-                        success &= subSuccess;
+                        success &= subTarget.TransferItemTo(context, new CloudFile(m_ProviderInstance, file), bMove);
                     }
 
                     foreach (var subCloudFolder in Subfolders)
                     {
-                        bool subSuccess = subTarget.TransferItemTo(context, (subCloudFolder as CloudFolder), bMove);
-                        success &= subSuccess;
+                        success &= subTarget.TransferItemTo(context, subCloudFolder as CloudFolder, bMove);
                     }
                 }
 
@@ -545,8 +543,7 @@ namespace SearchCloudStorage
             // Uses the same ">" and zero-width-space separator as the file path property.
             props.Path = FullDisplayName.Replace("\\", ">\u200b");
             
-            System.Windows.Size sz = System.Windows.Size.Empty;
-            props.Dimensions = sz;
+            props.Dimensions = System.Windows.Size.Empty;
             props.DateTaken = null;
         }
 
