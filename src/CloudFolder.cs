@@ -14,7 +14,7 @@ namespace SearchCloudStorage
     class CloudFolder : WebItemFolder, ISearchFolderManipulator, ITransferTarget
     {
         private CloudProvider m_ProviderInstance = null;
-        private PeldavelInterop.CloudStorage.Folder m_Folder = null; // filled in in EnumerateChildFolders.
+        private PeldavelInterop.CloudStorage.Folder m_Folder = null; // filled in in the constructor.
         private string m_FullDisplayPath = null; // "My Downloads"
         /// <summary>
         /// This is a nesting count, so every freeze must be paired with an unfreeze before change

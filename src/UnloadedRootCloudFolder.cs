@@ -54,7 +54,7 @@ namespace SearchCloudStorage
 
         public bool HasChildren
         {
-            get { return false; } // can't drill d own to unloaded folders
+            get { return false; } // can't drill down to unloaded folders
         }
 
         public bool CanAcceptFileDrops
