@@ -13,7 +13,7 @@ using SearchCloudStorage;
 using Xunit;
 
 /// <summary>
-/// One test a job (../shared/JOBS.md), from where the host starts.
+/// One test a job, from where the host starts.
 /// </summary>
 public class JobTests : HostTest
 {
